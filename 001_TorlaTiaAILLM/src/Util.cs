@@ -10,12 +10,11 @@ using Force.DeepCloner;
 
 using TorlaTia.AI.LLM.Clients;
 using TorlaTia.Entities.AI;
-using TorlaTia.MLUtil.Splitter.FormalElements;
 
 using JsonRepairSharp;
 
 using JsonSchema = Json.Schema.JsonSchema;
-using JsonSchemaBuilder = Json.Schema.Generation.JsonSchemaBuilder;
+using JsonSchemaBuilder = Json.Schema.JsonSchemaBuilder;
 
 using Newtonsoft.Json;
 
@@ -275,6 +274,27 @@ public static class Util
         }
 
         return res.ToArray();
+    }
+
+    /// <summary>
+    /// The contents of the request's user messages, joined by line breaks.
+    /// </summary>
+    public static string ToUserPrompt(this OllamaSharp.Models.Chat.ChatRequest request)
+    {
+        return JoinMessages(request, OllamaSharp.Models.Chat.ChatRole.User);
+    }
+
+    /// <summary>
+    /// The contents of the request's system messages, joined by line breaks.
+    /// </summary>
+    public static string ToSystemMessage(this OllamaSharp.Models.Chat.ChatRequest request)
+    {
+        return JoinMessages(request, OllamaSharp.Models.Chat.ChatRole.System);
+    }
+
+    static string JoinMessages(OllamaSharp.Models.Chat.ChatRequest request, OllamaSharp.Models.Chat.ChatRole role)
+    {
+        return string.Join("\n", (request.Messages ?? []).Where(m => m.Role == role).Select(m => m.Content));
     }
 
     public static void CopyObjectProperties(object source, object destination)

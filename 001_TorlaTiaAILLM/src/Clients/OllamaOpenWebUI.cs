@@ -12,7 +12,7 @@ namespace TorlaTia.AI.LLM.Clients
     /// <summary>
     /// <see href="https://docs.openwebui.com/getting-started/api-endpoints/"/>
     /// </summary>
-    public class OllamaOpenWebUI : OllamaBaseClient
+    public class OllamaOpenWebUI : OllamaServerClient<TorlaTia.Entities.AI.CoreOptions>
     {
         public OllamaOpenWebUI(Uri server, string apiToken)
             : this(server.AbsoluteUri, apiToken)
@@ -34,6 +34,7 @@ namespace TorlaTia.AI.LLM.Clients
 
             HttpCl = Devmasters.Net.HttpClient.Simple.SharedClient(TimeSpan.FromMinutes(10));
             HttpCl.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", apiToken);
+            HttpCl.BaseAddress = ApiEndpoint;
 
             InitOllamaClient();
         }

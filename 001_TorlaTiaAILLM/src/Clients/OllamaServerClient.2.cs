@@ -9,7 +9,7 @@ using System.Net.Http.Headers;
 
 namespace TorlaTia.AI.LLM.Clients
 {
-    public class OllamaServerClient : OllamaBaseClient
+    public class OllamaServerClient : OllamaServerClient<TorlaTia.Entities.AI.CoreOptions>
     {
         public OllamaServerClient(Uri server)
          : this(server.AbsoluteUri)

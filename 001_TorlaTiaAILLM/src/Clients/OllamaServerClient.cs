@@ -338,10 +338,10 @@ namespace TorlaTia.AI.LLM.Clients
                     if (par == "num_ctx" && Convert.ToInt64(val) == contextLength)
                         ctxOk = true;
                 }
-                // The model is kept only if num_ctx matches and the option is Never or IfWrong.
+                // The model is kept only if num_ctx matches and the option is None or IfWrong.
                 // Any other option, or a missing or different num_ctx, falls through to delete and
                 // recreate.
-                if (ctxOk && (recreate == BaseClient.RecreateModelOption.Never || recreate == BaseClient.RecreateModelOption.IfWrong))
+                if (ctxOk && (recreate == BaseClient.RecreateModelOption.None || recreate == BaseClient.RecreateModelOption.IfWrong))
                     return true;
             }
 
