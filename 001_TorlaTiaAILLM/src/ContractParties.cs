@@ -356,7 +356,7 @@ namespace TorlaTia.AI.LLM
                                     // Every mismatching position adds its own log line, so
                                     // DebugLog can hold several entries.
                                     logs.Add($"Difference at index {i}. first:{SortedfirstICOs[i]} second:{sortedsecondICOs[i]}");
-                                    status = StatusEnum.DifferentPlatce;
+                                    status = StatusEnum.DifferentPrijemce;
                                 }
                             }
                         }

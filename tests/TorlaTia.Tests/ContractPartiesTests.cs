@@ -86,6 +86,8 @@ public class ContractPartiesTests
             new ContractParties.Comparison(Reading("00231371", "27082440"), Reading("00231371", "25596641")).Status);
         Assert.Equal(ContractParties.Comparison.StatusEnum.DifferentPrijemce,
             new ContractParties.Comparison(Reading("00231371", "27082440"), Reading("00231371", "27082440", "25596641")).Status);
+        Assert.Equal(ContractParties.Comparison.StatusEnum.DifferentPrijemce,
+            new ContractParties.Comparison(Reading("00063100", "25349171", "45781222"), Reading("00063100", "12345679", "45781222")).Status);
         Assert.Equal(ContractParties.Comparison.StatusEnum.AllDifferent, new ContractParties.Comparison(Reading("00231371"), null).Status);
     }
 
