@@ -301,7 +301,7 @@ namespace TorlaTia.MLUtil.Splitter
                         SectionName = this.SectionName,
                         SectionNumber = this.SectionNumber,
                         SectionNumberOrig = this.SectionNumberOrig,
-                        Text = this.SectionNumberOrig + " " + this.SectionName
+                        Text = this.SectionNumberOrig + " " + sectionText
 
                     });
                 }

@@ -92,6 +92,9 @@ public class SplitterTests
         string html = split.TableOfContentsToHtml("smlouva.html");
         Assert.StartsWith("<div class='sml_toc'><div class='sml_toc item'><a href='smlouva.html#sp_1'>I. Smluvn&#237; strany</a></div>", html);
         Assert.Contains("<div class='sml_toc item'>&nbsp;&nbsp;&nbsp;<a href='smlouva.html#2.1'>2.1 Zhotovitel", html);
+        // a section named by its number alone is listed with its text
+        Assert.Equal("Článek 5 Článek 5 5 Smlouva nabývá účinnosti.",
+            SplitSmlouva.Create("1", "1", "Článek 5\n5\nSmlouva nabývá\n účinnosti.").TableOfContents()[0].Text);
     }
 
     [Fact]
