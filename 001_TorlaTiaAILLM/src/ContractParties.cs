@@ -289,9 +289,12 @@ namespace TorlaTia.AI.LLM
                     {
                         status = StatusEnum.DifferentPlatce;
                         logs.Add(@$"Different platce. first:{Orig.objednatel?.GetOnlyIco()} second:{SecondToCompare.objednatel?.GetOnlyIco()}");
-                        return;
+                        // With one valid supplier on each side, the check below still looks for
+                        // switched sides.
+                        if (Orig.poskytovatele?.Count(m => !string.IsNullOrWhiteSpace(m.GetOnlyIco())) != 1
+                            || SecondToCompare.poskytovatele?.Count(m => !string.IsNullOrWhiteSpace(m.GetOnlyIco())) != 1)
+                            return;
                     }
-                    else
                     {
                         // Invalid or blank IDs are dropped before the counts are compared, but
                         // duplicates remain and count.
@@ -333,12 +336,14 @@ namespace TorlaTia.AI.LLM
                                 else
                                 {
                                     //check if the parties switched sides
-                                    if (p.First() == SecondToCompare.objednatel.GetOnlyIco() && Orig.objednatel.GetOnlyIco() == v.First())
+                                    if (p.First() == SecondToCompare.objednatel?.GetOnlyIco() && Orig.objednatel?.GetOnlyIco() == v.First())
                                     {
                                         logs.Add($"Switched sides. First:{Orig.objednatel.GetOnlyIco()}->{p.First()}  Second:{SecondToCompare.objednatel.GetOnlyIco()}->{v.First()}");
                                         status = StatusEnum.SwitchedContractParties;
                                         return;
                                     }
+                                    // not switched: the buyer difference stands
+                                    return;
                                 }
                             }
 

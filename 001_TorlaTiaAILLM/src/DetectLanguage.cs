@@ -57,21 +57,21 @@ namespace TorlaTia.AI.LLM
             // The reply is normalized before validation, so " CS\n" becomes "cs".
             response = response.Trim().ToLowerInvariant();
             _logger.Debug("{method}: done in {elapsedInSec} sec, query length {query_length} chars",
-                System.Reflection.MethodBase.GetCurrentMethod().Name, sw.Elapsed.TotalSeconds, query.Query.Length);
+                "GetISO639Language", sw.Elapsed.TotalSeconds, query.Query.Length);
 
             // Any other reply, such as a sentence or a full language name, is logged as a warning
             // and produces an empty string.
             if (TorlaTia.Util.DataValidators.IsIso639LanguageCode(response))
             {
                 _logger.Debug("{method}: detected language {language}",
-                    System.Reflection.MethodBase.GetCurrentMethod().Name, response);
+                    "GetISO639Language", response);
 
                 return response.Trim().ToLowerInvariant();
             }
             else
             {
                 _logger.Warning("{method}: detected language is not ISO639 code: {language}",
-                    System.Reflection.MethodBase.GetCurrentMethod().Name, response);
+                    "GetISO639Language", response);
                 return string.Empty;
             }
         }

@@ -105,13 +105,15 @@ namespace TorlaTia.AI.LLM
 
                 _logger.Debug($"{{method}}: starting query length {{query_length}} chars", "SummarizePart", query.Query.Length);
                 _logger.Verbose($"{{method}}: starting query {{query}}", "SummarizePart", query.Query);
+                if (streamReceiver != null && !string.IsNullOrEmpty(prefix))
+                    await streamReceiver(prefix);
                 Devmasters.DT.StopWatchEx sw = new();
                 sw.Start();
                 var response = await baseClient.QueryStreamedAsync(query, options, streamReceiver, cancellationToken: cancellationToken);
                 sw.Stop();
                 
                 _logger.Debug($"{{method}}: done in {{elapsedInSec}} sec, query length {{query_length}} chars",
-                    System.Reflection.MethodBase.GetCurrentMethod().Name,
+                    "SummarizePart",
                     sw.Elapsed.TotalSeconds,
                     query.Query.Length);
             

@@ -1,8 +1,7 @@
 /*
  * Stand-in for the Devmasters utility library, which NuGet does not serve. It holds only the
  * members that the TorlaTia libraries call, written from those callers: regex and text helpers,
- * number parsing, a stopwatch, a shared-handler HTTP client factory and the enum display-name
- * attributes.
+ * number parsing, a stopwatch and the enum display-name attributes.
  */
 using System.Globalization;
 using System.Text.RegularExpressions;
@@ -65,23 +64,6 @@ namespace Devmasters.DT
 {
     public class StopWatchEx : System.Diagnostics.Stopwatch
     {
-    }
-}
-
-namespace Devmasters.Net.HttpClient
-{
-    public static class Simple
-    {
-        static readonly global::System.Net.Http.SocketsHttpHandler sharedHandler = new();
-
-        /// <summary>
-        /// A new HttpClient on each call, all over one shared handler, so callers may set their
-        /// own BaseAddress and headers.
-        /// </summary>
-        public static global::System.Net.Http.HttpClient SharedClient(TimeSpan timeout)
-        {
-            return new global::System.Net.Http.HttpClient(sharedHandler, disposeHandler: false) { Timeout = timeout };
-        }
     }
 }
 

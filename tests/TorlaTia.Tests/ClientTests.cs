@@ -102,6 +102,7 @@ public class ClientTests
 
         var client = new OllamaOpenWebUI(new Uri(server.Url), "secret");
         Assert.Equal("http://" + new Uri(server.Url).Authority + "/ollama/api", client.ApiEndpoint.AbsoluteUri);
+        Assert.Equal(client.ApiEndpoint, new OllamaOpenWebUI(server.Url.TrimEnd('/'), "secret").ApiEndpoint);
         Assert.Equal("You said hi.", await client.QueryAsync(Ask("Say hi"), null));
         await Assert.ThrowsAnyAsync<Exception>(() => new OllamaOpenWebUI(new Uri(server.Url), "wrong").QueryAsync(Ask("Say hi"), null));
         await Assert.ThrowsAsync<NotImplementedException>(() => client.PullModelAsync("x"));

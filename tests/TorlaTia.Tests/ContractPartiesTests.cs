@@ -82,6 +82,8 @@ public class ContractPartiesTests
         var platce = new ContractParties.Comparison(Reading("00231371", "27082440"), Reading("25596641", "27082440"));
         Assert.Equal(ContractParties.Comparison.StatusEnum.DifferentPlatce, platce.Status);
         Assert.StartsWith("Different platce", platce.DebugLog!.Single());
+        Assert.Equal(ContractParties.Comparison.StatusEnum.SwitchedContractParties,
+            new ContractParties.Comparison(Reading("00231371", "27082440"), Reading("27082440", "00231371")).Status);
         Assert.Equal(ContractParties.Comparison.StatusEnum.DifferentPrijemce,
             new ContractParties.Comparison(Reading("00231371", "27082440"), Reading("00231371", "25596641")).Status);
         Assert.Equal(ContractParties.Comparison.StatusEnum.DifferentPrijemce,

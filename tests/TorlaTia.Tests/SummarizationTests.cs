@@ -39,7 +39,8 @@ public class SummarizationTests
 
         string result = await summarization.SummarizeStreamedAsync(Text, 3, Tiny, LLMQuery.Languages.English, c => { chunks.Add(c); return Task.CompletedTask; });
         Assert.Equal("- w0 (1)\n- w9 (1)\n- w18 (1)", result);
-        Assert.Equal(result.Replace("\n", ""), string.Concat(chunks));
+        // the windows' answers reach the receiver on their own lines
+        Assert.Equal(result, string.Concat(chunks));
     }
 
     [Fact]
@@ -75,6 +76,6 @@ public class SummarizationTests
         Assert.Equal("- w0\n- w9\n- w18", await mindMap.SummarizeStreamedAsync(Text,
             new SummarizationInMindMapOptions() { contentType = SummarizationInMindMapOptions.ContentTypeEnum.General },
             Tiny, LLMQuery.Languages.Czech, c => { chunks.Add(c); return Task.CompletedTask; }));
-        Assert.NotEmpty(chunks);
+        Assert.Equal("- w0\n- w9\n- w18", string.Concat(chunks));
     }
 }

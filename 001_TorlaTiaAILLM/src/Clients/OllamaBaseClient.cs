@@ -66,7 +66,7 @@ namespace TorlaTia.AI.LLM.Clients
             // The server text must be an absolute URI, since new Uri throws on relative text; the
             // same URI becomes the base address for every request.
             ApiEndpoint = new Uri(server);
-            HttpCl = Devmasters.Net.HttpClient.Simple.SharedClient(TimeSpan.FromMinutes(10));
+            HttpCl = new System.Net.Http.HttpClient() { Timeout = timeout.Value };
             HttpCl.BaseAddress = ApiEndpoint;
             // Every request carries the token as a Bearer header; the direct server client passes
             // an empty token.
@@ -405,7 +405,7 @@ namespace TorlaTia.AI.LLM.Clients
                     lineBuffer.Clear();
                     if (repeatCount >= this.RepeatedAnswersThreashold)
                     {
-                        logger.Warning("Repeated line count {count} trigger reached: {line}. Stopping asking of LLM", repeatCount);
+                        logger.Warning("Repeated line count {count} trigger reached: {line}. Stopping asking of LLM", repeatCount, tLog);
                         break;
                     }
                             

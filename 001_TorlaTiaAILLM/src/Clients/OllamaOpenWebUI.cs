@@ -1,6 +1,6 @@
 /*
  * Targets the web front end's model proxy. The constructor rewrites the endpoint from the given
- * address, swaps in a new shared HTTP client that carries the Bearer token, and rebuilds the
+ * address, swaps in a new HTTP client of its own that carries the Bearer token, and rebuilds the
  * OllamaSharp client on it. Model pulling is not supported.
  */
 using OllamaSharp;
@@ -30,9 +30,9 @@ namespace TorlaTia.AI.LLM.Clients
             else if (server.EndsWith("/"))
                 ApiEndpoint = new Uri(server + "ollama/api");
             else
-                ApiEndpoint = new Uri(server + "/api");
+                ApiEndpoint = new Uri(server + "/ollama/api");
 
-            HttpCl = Devmasters.Net.HttpClient.Simple.SharedClient(TimeSpan.FromMinutes(10));
+            HttpCl = new System.Net.Http.HttpClient() { Timeout = TimeSpan.FromMinutes(10) };
             HttpCl.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", apiToken);
             HttpCl.BaseAddress = ApiEndpoint;
 

@@ -1,6 +1,6 @@
 /*
  * Talks to the model server directly with no token; it normalises the address to end in /api and
- * then rebuilds the client on a new shared HTTP client.
+ * then rebuilds the client on a new HTTP client of its own.
  */
 using OpenAI.Chat;
 using System;
@@ -29,7 +29,7 @@ namespace TorlaTia.AI.LLM.Clients
             else
                 ApiEndpoint = new Uri(server + "/api");
 
-            HttpCl = Devmasters.Net.HttpClient.Simple.SharedClient(TimeSpan.FromMinutes(10));
+            HttpCl = new System.Net.Http.HttpClient() { Timeout = TimeSpan.FromMinutes(10) };
             // The base address is set before InitOllamaClient, so the rebuilt client sends its
             // requests under /api.
             HttpCl.BaseAddress = ApiEndpoint;

@@ -8,7 +8,6 @@
  * or recreates the target model depending on its num_ctx and the recreate option.
  */
 using Devmasters;
-using Devmasters.Net.HttpClient;
 
 using TorlaTia.Entities.AI;
 
@@ -62,9 +61,9 @@ namespace TorlaTia.AI.LLM.Clients
                 this.ApiEndpoint = new Uri($"{server}/api");
 
 
-            // Without a custom client, a shared client is used, with a default timeout of 10
-            // minutes.
-            this.HttpCl = customClient ?? Devmasters.Net.HttpClient.Simple.SharedClient(timeout ?? TimeSpan.FromMinutes(10));
+            // Without a custom client, the instance gets a client of its own, with a default
+            // timeout of 10 minutes.
+            this.HttpCl = customClient ?? new HttpClient() { Timeout = timeout ?? TimeSpan.FromMinutes(10) };
 
             // A client that already has a BaseAddress keeps it, so ApiEndpoint is applied only to
             // clients without one.
