@@ -164,7 +164,7 @@ namespace TorlaTia.AI.LLM
                 }
                 sw.Stop();
                 _logger.Debug("{method}: done in {elapsedInSec} sec, query length {query_length} chars",
-                    System.Reflection.MethodBase.GetCurrentMethod().Name, sw.Elapsed.TotalSeconds, query.Query.Length);
+                    "FindContractParties", sw.Elapsed.TotalSeconds, query.Query.Length);
             }
 
             return allRes;
