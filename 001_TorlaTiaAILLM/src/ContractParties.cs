@@ -289,17 +289,16 @@ namespace TorlaTia.AI.LLM
                     {
                         status = StatusEnum.DifferentPlatce;
                         logs.Add(@$"Different platce. first:{Orig.objednatel?.GetOnlyIco()} second:{SecondToCompare.objednatel?.GetOnlyIco()}");
-                        // With one valid supplier on each side, the check below still looks for
-                        // switched sides.
-                        if (Orig.poskytovatele?.Count(m => !string.IsNullOrWhiteSpace(m.GetOnlyIco())) != 1
-                            || SecondToCompare.poskytovatele?.Count(m => !string.IsNullOrWhiteSpace(m.GetOnlyIco())) != 1)
-                            return;
                     }
                     {
                         // Invalid or blank IDs are dropped before the counts are compared, but
                         // duplicates remain and count.
                         var p = Orig.poskytovatele?.Select(m => m.GetOnlyIco()).Where(m => !string.IsNullOrWhiteSpace(m)).ToArray();
                         var v = SecondToCompare.poskytovatele?.Select(m => m.GetOnlyIco()).Where(m => !string.IsNullOrWhiteSpace(m)).ToArray();
+                        // A differing buyer goes on only with one valid supplier on each side,
+                        // to look for switched sides.
+                        if (status != StatusEnum.Same && (p?.Length != 1 || v?.Length != 1))
+                            return;
                         // An array is null only when the poskytovatele list itself is null.
                         if (p == null || v == null)
                         {
