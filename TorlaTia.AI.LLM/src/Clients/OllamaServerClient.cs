@@ -70,8 +70,6 @@ namespace TorlaTia.AI.LLM.Clients
             if (HttpCl.BaseAddress == null)
                 HttpCl.BaseAddress = this.ApiEndpoint;
 
-            timeout = timeout ?? TimeSpan.FromMinutes(10);
-
             if (!string.IsNullOrEmpty(apiToken))
             {
                 // Placed in the client's default headers, so every request sent through HttpCl
@@ -102,7 +100,7 @@ namespace TorlaTia.AI.LLM.Clients
             // the prompt and system text are produced by the request's own formatting methods.
             Util.CopyObjectProperties(c.Options, r);
 
-            var res = new GenerateRequest()
+            return new GenerateRequest()
             {
                 Model = c.Model,
                 Format= null,
@@ -112,8 +110,6 @@ namespace TorlaTia.AI.LLM.Clients
                 Prompt = c.ToUserPrompt(),
                 System = c.ToSystemMessage(),
             };
-
-            return res;
         }
 
         /// <summary>
@@ -128,7 +124,7 @@ namespace TorlaTia.AI.LLM.Clients
             r.Temperature = query.Temperature;
 
 
-            OllamaSharp.Models.Chat.ChatRequest c = new OllamaSharp.Models.Chat.ChatRequest()
+            return new OllamaSharp.Models.Chat.ChatRequest()
             {
                 Model = query.ModelQuerySpecific.Name,
                 Format = query.ResponseFormat,
@@ -149,7 +145,6 @@ namespace TorlaTia.AI.LLM.Clients
 
                     }
             };
-            return c;
         }
 
         /// <summary>
@@ -162,7 +157,7 @@ namespace TorlaTia.AI.LLM.Clients
             Util.CopyObjectProperties(options, r);
             r.Temperature = query.Temperature;
 
-            var c = new GenerateRequest()
+            return new GenerateRequest()
             {
                 Model = query.ModelQuerySpecific.Name,
                 Format = query.ResponseFormat,
@@ -171,7 +166,6 @@ namespace TorlaTia.AI.LLM.Clients
                 Prompt = query.Query,
                 System = query.System,
             };
-            return c;
         }
 
         public override async Task<string?> QueryAsync(LLMQuery query, T options, float? temperatureOverride = null,
@@ -370,12 +364,11 @@ namespace TorlaTia.AI.LLM.Clients
             // streamReceiver.
             await foreach (var response in res)
             {
-                var lastStatus = response;
-                if (!String.IsNullOrEmpty(lastStatus?.Status))
+                if (!String.IsNullOrEmpty(response?.Status))
                 {
-                    output.Add(lastStatus);
+                    output.Add(response);
                     if (streamReceiver != null)
-                        streamReceiver(lastStatus.Status);
+                        streamReceiver(response.Status);
                 }
             }
 
