@@ -105,7 +105,7 @@ namespace TorlaTia.AI.LLM
                 // With summarize_numOfBullets 10, the threshold is 13. A result of 14 or more
                 // items triggers another pass, and 13 or fewer ends the loop. Without
                 // allowSummaryOfSummary the loop always runs once.
-                if (options.allowSummaryOfSummary && preSumm.sumarizace.Length > (decimal)options.summarize_numOfBullets * 1.3m)
+                if (options.allowSummaryOfSummary && preSumm.sumarizace.Length > options.summarize_numOfBullets * 1.3m)
                 {
                     // Flattens the items into newline-separated text, which becomes the input of
                     // the next pass.
@@ -140,7 +140,7 @@ namespace TorlaTia.AI.LLM
             var summarize_numOfBulletsForPart = Math.Max(options.summarize_numOfBullets / contentWindows.Count(), 1);
 
             // The per-window count goes into a deep clone, so the caller's options keep their
-            // original bullet count, which the loop at 94 compares against.
+            // original bullet count, which the loop in SummarizeToJsonAsync compares against.
             SummaryOptions optionsForPart = options.DeepClone();
             optionsForPart.summarize_numOfBullets = summarize_numOfBulletsForPart;
             List<SumarizaceJSON.Item> res = new();

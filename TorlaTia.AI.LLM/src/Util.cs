@@ -71,10 +71,7 @@ public static class Util
     /// </summary>
     public static string RemoveReasoningFromResult(string text, string removeReasoningRegex)
     {
-        var reg = removeReasoningRegex;
-
-        string res = System.Text.RegularExpressions.Regex.Replace(text, reg, "", System.Text.RegularExpressions.RegexOptions.Singleline);
-        return res;
+        return System.Text.RegularExpressions.Regex.Replace(text, removeReasoningRegex, "", System.Text.RegularExpressions.RegexOptions.Singleline);
 
     }
 
@@ -195,9 +192,7 @@ public static class Util
         {
             encoded = encoded.GetRange(0, maxTokens);
         }
-        var decoded = enc.Decode(encoded);
-
-        return decoded;
+        return enc.Decode(encoded);
     }
 
     public static long TokenCount(string text)
@@ -210,8 +205,7 @@ public static class Util
         if (enc == null)
             return SimpleTokenize(text).Count;
 
-        var count = enc.CountTokens(text);
-        return count;
+        return enc.CountTokens(text);
     }
 
     public static Tiktoken.Encoder? TiktokenEncoder(TokenizeAlgorithm alg)
@@ -261,7 +255,7 @@ public static class Util
             // Counts the whole accumulated text each time, including the line breaks added by
             // AppendLine, using the default encoder.
             var currTknsLength = Util.TokenCount(sbc.ToString());
-            if ((decimal)currTknsLength < (decimal)maxTokenLength * 0.6m && i < smlSplit.Sections.Count - 1)
+            if (currTknsLength < maxTokenLength * 0.6m && i < smlSplit.Sections.Count - 1)
             {
                 var nextTokensLength = Util.TokenCount(smlSplit.Sections[i + 1].ToText());
                 if (nextTokensLength + currTknsLength < maxTokenLength)
