@@ -350,16 +350,16 @@ namespace TorlaTia.AI.LLM
                             // An ordinal sort makes the comparison independent of the order the
                             // model listed suppliers in. The equal lengths checked above keep the
                             // index-wise loop in bounds.
-                            var SortedfirstICOs = p.OrderBy(s => s).ToArray();
-                            var sortedsecondICOs = v.OrderBy(s => s).ToArray();
+                            var sortedFirstICOs = p.OrderBy(s => s).ToArray();
+                            var sortedSecondICOs = v.OrderBy(s => s).ToArray();
 
-                            for (int i = 0; i < SortedfirstICOs.Length; i++)
+                            for (int i = 0; i < sortedFirstICOs.Length; i++)
                             {
-                                if (!SortedfirstICOs[i].Equals(sortedsecondICOs[i], StringComparison.Ordinal))
+                                if (!sortedFirstICOs[i].Equals(sortedSecondICOs[i], StringComparison.Ordinal))
                                 {
                                     // Every mismatching position adds its own log line, so
                                     // DebugLog can hold several entries.
-                                    logs.Add($"Difference at index {i}. first:{SortedfirstICOs[i]} second:{sortedsecondICOs[i]}");
+                                    logs.Add($"Difference at index {i}. first:{sortedFirstICOs[i]} second:{sortedSecondICOs[i]}");
                                     status = StatusEnum.DifferentPrijemce;
                                 }
                             }
@@ -400,8 +400,7 @@ namespace TorlaTia.AI.LLM
             /// </summary>
             public bool IsEmpty()
             {
-                var isempty = objednatel.IsEmpty() && (poskytovatele.All(p => p.IsEmpty()) || !poskytovatele.Any());
-                return isempty;
+                return objednatel.IsEmpty() && (poskytovatele.All(p => p.IsEmpty()) || !poskytovatele.Any());
             }
 
             static Parsed? _sample = null;
@@ -449,9 +448,7 @@ namespace TorlaTia.AI.LLM
                 /// </summary>
                 public bool IsEmpty()
                 {
-                    var isempty = GetOnlyIco() == null && string.IsNullOrWhiteSpace(DIC);
-
-                    return isempty;
+                    return GetOnlyIco() == null && string.IsNullOrWhiteSpace(DIC);
                 }
 
                 /// <summary>
