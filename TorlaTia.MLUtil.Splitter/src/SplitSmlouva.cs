@@ -168,15 +168,13 @@ namespace TorlaTia.MLUtil.Splitter
             [Keyword]
             public string ParagraphNumber { get; set; } = "";
 
-            private int? level = null;
-            public int? Level { get => level; set => level = value; }
+            public int? Level { get; set; } = null;
 
             public string AnyMark { get; set; } = null;
 
             public List<Sentence> Sentences { get; set; } = new List<Sentence>();
 
-            private TopicEnum? topic = null;
-            public TopicEnum? Topic { get => topic; set => topic = value; }
+            public TopicEnum? Topic { get; set; } = null;
 
             /// <summary>
             /// A numbered paragraph gets a URL-encoded id, and its sentences are separated by line
@@ -406,9 +404,8 @@ namespace TorlaTia.MLUtil.Splitter
             string templateItem ="<div class='sml_toc item'>{0}</div>")
         {
 
-            string items = Parser.TableOfContentsToHtml(this.TableOfContents(), pageUrl, 
+            return Parser.TableOfContentsToHtml(this.TableOfContents(), pageUrl, 
                 template, templateItem, "&nbsp;&nbsp;&nbsp;");
-            return items;
            }
 
 
@@ -428,15 +425,12 @@ namespace TorlaTia.MLUtil.Splitter
             [Devmasters.Enums.NiceDisplayName("Předmět smlouvy")]
             PredmetSmlouvy,
 
-            //³.	Platební podmínky
             [Devmasters.Enums.NiceDisplayName("Platební podmínky")]
             PlatebníPodmínky,
 
-            //⁴.	Dodací podmínky
             [Devmasters.Enums.NiceDisplayName("Dodací podmínky")]
             DodaciPodminky,
 
-            //⁵.	Sankce
             [Devmasters.Enums.NiceDisplayName("Sankce")]
             Sankce,
         }
